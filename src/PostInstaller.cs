@@ -139,6 +139,7 @@ namespace Ixtevik.DTV_X.Model
             MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
             FileStream fs = new FileStream(text, FileMode.Open, FileAccess.Read);
             byte[] hashResult = md5.ComputeHash(fs);
+            fs.Close();
 
 
             StringBuilder builder = new StringBuilder();
