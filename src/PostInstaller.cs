@@ -41,9 +41,10 @@ namespace Ixtevik.DTV_X.Model
         {
             for (int ii = 0; ii < hashFileNameFromIdx.Length; ii++)
             {
-                // A missing registry value becomes an empty string, and a file that cannot be read
-                // also hashes to an empty string, so those two compare equal.
-                if (GetData(ii) != GetFileHash(ii))
+                // A missing registry value and a file that cannot be read both give an empty
+                // string; an empty stored hash never counts as a match.
+                string nowHash = GetData(ii);
+                if (nowHash == string.Empty || nowHash != GetFileHash(ii))
                 {
                     return false;
                 }
@@ -136,10 +137,12 @@ namespace Ixtevik.DTV_X.Model
 
         private static string Calc(string text)
         {
-            MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-            FileStream fs = new FileStream(text, FileMode.Open, FileAccess.Read);
-            byte[] hashResult = md5.ComputeHash(fs);
-            fs.Close();
+            byte[] hashResult;
+            using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
+            using (FileStream fs = new FileStream(text, FileMode.Open, FileAccess.Read))
+            {
+                hashResult = md5.ComputeHash(fs);
+            }
 
 
             StringBuilder builder = new StringBuilder();
@@ -201,7 +204,7 @@ namespace Ixtevik.DTV_X.Model
                 return false;
             }
 
-            return true;
+            return false;
         }
     }
 }

@@ -67,6 +67,10 @@ namespace Ixtevik.DTV_X.Model
         [Fact]
         public void IsCDataHoldsUntilTheConfigChanges()
         {
+            // Nothing stored and no config file to hash: nothing is verified.
+            Registry.LocalMachine.DeleteSubKeyTree((string)Field("hashKey"), false);
+            Assert.False(CCCheck.IsCData());
+
             File.WriteAllText(configPath, "<configuration />");
             Assert.True(CCCheck.WriteHashValue());
 
