@@ -59,7 +59,7 @@ namespace Ixtevik.DTV_X.Model
             // The value name is the file's index in hashFileNameFromIdx, so reordering that array
             // moves the stored hashes.
             string valueName = idx.ToString();
-            string hashStr = GetRegistryVaule(keyName, valueName);
+            string hashStr = GetRegistryValue(keyName, valueName);
 
             if (hashStr == null)
             {
@@ -125,7 +125,7 @@ namespace Ixtevik.DTV_X.Model
             {
                 // The file location depends on an AppPath value under the install key; if that
                 // value is absent, Path.Combine throws and the hash becomes empty.
-                string dir = CCCheck.GetRegistryVaule(CCCheck.stvxKey, "AppPath");
+                string dir = CCCheck.GetRegistryValue(CCCheck.stvxKey, "AppPath");
                 string path = Path.Combine(dir, hashFileNameFromIdx[idx]);
                 return CCCheck.Calc(path);
             }
@@ -156,7 +156,7 @@ namespace Ixtevik.DTV_X.Model
             return builder == null ? string.Empty : builder.ToString();
         }
 
-        private static string GetRegistryVaule(string rKeyName, string valueName)
+        private static string GetRegistryValue(string rKeyName, string valueName)
         {
             string val = "";
             try
