@@ -135,11 +135,11 @@ namespace Ixtevik.DTV_X.Model
             }
         }
 
-        private static string Calc(string text)
+        private static string Calc(string path)
         {
             byte[] hashResult;
             using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
-            using (FileStream fs = new FileStream(text, FileMode.Open, FileAccess.Read))
+            using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 hashResult = md5.ComputeHash(fs);
             }
