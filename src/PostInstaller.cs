@@ -27,9 +27,7 @@ namespace Ixtevik.DTV_X.Model
 
         public static bool WriteHashValue()
         {
-            bool ret = SetData(0);
-
-            if (ret == false)
+            if (SetData(0) == false)
             {
                 return false;
             }
@@ -67,8 +65,7 @@ namespace Ixtevik.DTV_X.Model
             }
 
             // ローテーションは元に戻す
-            string nowHash = RotateHash(hashStr);
-            return nowHash;
+            return RotateHash(hashStr);
         }
 
         private static bool SetData(int idx)
